@@ -16,7 +16,7 @@ namespace WelbeTec.Testing.TestHooks {
     // the landing are tested on a stone rather than on flat ground. A boulder is a real rock
     // from the game's own prefabs, scaled to a size the test can measure, and it is removed
     // again by the next spawn or by the remove hook.
-    internal static class BoulderTestHooks {
+    internal static partial class BoulderTestHooks {
         private const float MinExtent = 0.1f;      // Smallest size per axis a rock is measured with.
         private const float BaseLift = 0.05f;      // Stands the boulder on the terrain.
         private const float TopTolerance = 0.3f;   // How far the measured top may be off the asked height.
@@ -48,7 +48,7 @@ namespace WelbeTec.Testing.TestHooks {
 
         /// <summary>
         /// A boulder on the ground, on the mount's own track, its near face <paramref name="ahead"/>
-        /// metres beyond the mount's edge and <paramref name="side"/> metres to the left. It is
+        /// metres beyond the mount's edge and <paramref name="side"/> metres to the right. It is
         /// <paramref name="size"/> metres across on its ground and its colliders reach
         /// <paramref name="height"/> metres above the ground. <paramref name="behind"/> puts the
         /// rock right after the last one in the row instead.

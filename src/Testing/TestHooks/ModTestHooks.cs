@@ -12,14 +12,8 @@ namespace WelbeTec.Testing.TestHooks
 {
     // The mod's own test handshakes. Every handshake logs its verdict as a
     // fact first, so testruns stay explainable from the game log alone.
-    internal static class ModTestHooks
+    internal static partial class ModTestHooks
     {
-        [TestHook("WelbeTec.arena")]
-        private static string Arena() => TestArena.MovePlayer();
-
-        [TestHook("WelbeTec.selftest")]
-        private static string SelfTest() => TestLabSupport.RunInGameTests(typeof(InGameTests), true);
-
         [TestHook("WelbeTec.mountAllows")]
         private static string MountAllows(string function)
         {

@@ -138,6 +138,31 @@ namespace WelbeTec.Features.Riding.Domain
         /// <summary>
         /// The Tertiary Attack Key's action while it is held.
         /// </summary>
-        TertiaryKeyHold
+        TertiaryKeyHold,
+
+        /// <summary>
+        /// The light attack, the first in the mount's attack list.
+        /// </summary>
+        LightAttack,
+
+        /// <summary>
+        /// The next heavy attack in the cycle.
+        /// </summary>
+        HeavyAttack,
+
+        /// <summary>
+        /// The mount jumps.
+        /// </summary>
+        Jump,
+
+        /// <summary>
+        /// The second attack, under the own-keys style.
+        /// </summary>
+        SecondaryAttack,
+
+        /// <summary>
+        /// The third attack, under the own-keys style.
+        /// </summary>
+        TertiaryAttack
     }
 }

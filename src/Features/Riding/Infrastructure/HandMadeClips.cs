@@ -14,7 +14,7 @@ namespace WelbeTec.Features.Riding.Infrastructure
 {
     //Hand-made back-step and jump clips from the mod's asset bundle, loaded once
     //per asset name and cached.
-    internal static class HandMadeClips
+    internal static partial class HandMadeClips
     {
         internal static AnimationClip For(string prefabName)
         {
@@ -48,7 +48,5 @@ namespace WelbeTec.Features.Riding.Infrastructure
             ModLog.Every("HandMadeClips.Named", 5, $"HandMadeClips.Named({prefabName}, '{asset}') -> {(clip != null ? clip.name : "none")}");
             return clip;
         }
-
-        private static readonly Dictionary<string, AnimationClip> Cache = new Dictionary<string, AnimationClip>();
     }
 }

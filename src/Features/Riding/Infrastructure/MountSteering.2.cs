@@ -14,7 +14,7 @@ namespace WelbeTec.Features.Riding.Infrastructure
     /// mount's ZDO. One place owns the bookkeeping, so the steering patch and
     /// the animation patch cannot drift apart.
     /// </summary>
-    internal static class MountSteering
+    internal static partial class MountSteering
     {
         // ReSharper disable InconsistentNaming
         /// <summary>Whether the mount steps back.</summary>
@@ -22,23 +22,6 @@ namespace WelbeTec.Features.Riding.Infrastructure
         /// <summary>Which animation backward movement uses.</summary>
         internal const string ZdoStyle = "WelbeTec_style";
         // ReSharper restore InconsistentNaming
-
-        private static readonly Dictionary<Sadle, MountSteerState> States =
-            new Dictionary<Sadle, MountSteerState>();
-        /// <summary>
-        /// SetBack and Prune keep these sets in step with each state's Back, so patches can ask per
-        /// mount or per animation without finding the state.
-        /// </summary>
-        private static readonly HashSet<Character> Backing = new HashSet<Character>();
-        private static readonly HashSet<ZSyncAnimation> BackingAnims = new HashSet<ZSyncAnimation>();
-        /// <summary>
-        /// Scratch list reused by every Prune and cleared at its start.
-        /// </summary>
-        private static readonly List<Sadle> Gone = new List<Sadle>();
-
-        internal static bool AnyBacking => Backing.Count > 0;
-        internal static bool IsBacking(Character mount) => Backing.Contains(mount);
-        internal static bool IsBacking(ZSyncAnimation anim) => BackingAnims.Contains(anim);
 
         /// <summary>
         /// The ride state of a saddle, made and tracked on first use.
@@ -60,17 +43,6 @@ namespace WelbeTec.Features.Riding.Infrastructure
                 "MountSteering.For", 5.0,
                 "MountSteering: " + States.Count + " mount(s) known, "
                 + Backing.Count + " stepping back");
-            return state;
-        }
-
-        internal static MountSteerState Find(Sadle saddle)
-        {
-            // Unlike For, this never creates a state. An unknown saddle gives null.
-            States.TryGetValue(saddle, out MountSteerState state);
-            if (ModLog.IsDue("MountSteering.Find", 5.0))
-            {
-                ModLog.Verbose("MountSteering.Find: " + (state == null ? "unknown saddle" : state.Facts()));
-            }
             return state;
         }
 
@@ -151,33 +123,6 @@ namespace WelbeTec.Features.Riding.Infrastructure
             return command;
         }
 
-        /// <summary>Forgets the ride. Returns whether the mount is back walking forwards.</summary>
-        internal static bool Reset(Sadle saddle)
-        {
-            MountSteerState state = Find(saddle);
-            bool clear;
-            if (state != null)
-            {
-                state.Cruising = false;
-                state.BackLatched = false;
-                // Emptied so the first decision after the reset is logged even if its reason
-                // repeats.
-                state.LastReason = string.Empty;
-                SetBack(state, false);
-                ZNetView view = state.Mount != null ? state.Mount.GetComponent<ZNetView>() : null;
-                // Only the owner writes the mount's ZDO.
-                if (view != null && view.IsValid() && view.IsOwner())
-                {
-                    WriteZdo(state);
-                }
-            }
-            clear = state == null || !state.Back;
-            ModLog.Verbose(
-                "MountSteering.Reset: " + (state == null ? "unknown saddle" : Name(state.Mount))
-                + ", stepping back now " + !clear);
-            return clear;
-        }
-
         private static void SetBack(MountSteerState state, bool back)
         {
             // Broadcast only on a change, not every tick.
@@ -246,62 +191,10 @@ namespace WelbeTec.Features.Riding.Infrastructure
                 ModLog.Verbose("MountSteering.WriteZdo: " + Name(state.Mount) + " has no valid ZDO, nothing written");
             }
         }
-
-        private static void Prune()
-        {
-            Gone.Clear();
-            foreach (KeyValuePair<Sadle, MountSteerState> entry in States)
-            {
-                // Unity's == null is true for a destroyed saddle or mount.
-                if (entry.Key == null || entry.Value.Mount == null)
-                {
-                    Gone.Add(entry.Key);
-                }
-            }
-            foreach (Sadle saddle in Gone)
-            {
-                // A gone mount also leaves both backing sets, so AnyBacking does not stay true
-                // because of it.
-                Backing.Remove(States[saddle].Mount);
-                if (States[saddle].Anim != null)
-                {
-                    BackingAnims.Remove(States[saddle].Anim);
-                }
-                States.Remove(saddle);
-            }
-            if (Gone.Count > 0)
-            {
-                ModLog.Verbose("MountSteering.Prune: forgot " + Gone.Count + " gone mount(s), " + States.Count + " left");
-            }
-        }
-
-        /// <summary>
-        /// The instance id tells apart mounts that share m_name.
-        /// </summary>
-        private static string Name(Character mount) =>
-            mount != null ? mount.m_name + " (" + mount.GetInstanceID() + ")" : "<none>";
     }
 
-    internal sealed class MountSteerState
+    internal sealed partial class MountSteerState
     {
-        internal MountSteerState(Sadle saddle, Character mount)
-        {
-            Saddle = saddle;
-            Mount = mount;
-            // Looked up once. Null when the mount has no ZSyncAnimation.
-            Anim = mount != null ? mount.GetComponent<ZSyncAnimation>() : null;
-            ModLog.Verbose(
-                "MountSteerState: made for " + (mount != null ? mount.m_name : "<none>")
-                + " (saddle " + (saddle != null ? saddle.name : "<none>")
-                + ", animation sync " + (Anim != null) + ")");
-        }
-
-        internal Sadle Saddle { get; }
-
-        internal Character Mount { get; }
-
-        internal ZSyncAnimation Anim { get; }
-
         /// <summary>Whether the mount is on auto-run.</summary>
         internal bool Cruising { get; set; }
 
@@ -316,32 +209,12 @@ namespace WelbeTec.Features.Riding.Infrastructure
         /// </summary>
         internal string LastReason { get; set; } = string.Empty;
 
-        /// <summary>Whether the back step is latched.</summary>
-        internal bool BackLatched { get; set; }
-
         /// <summary>
         /// Set true only through Steer on a client that owns the mount.
         /// </summary>
         internal bool Back { get; set; }
 
-        internal Vector3 Face { get; set; }
-
-        internal Vector3 Move { get; set; }
-
-        internal BackwardAnimation Style { get; set; }
-
         /// <summary>Last back state written to the mount's ZDO, so a quiet tick writes nothing.</summary>
         internal bool WrittenBack { get; set; }
-
-        /// <summary>Last animation style written to the mount's ZDO.</summary>
-        internal int WrittenStyle { get; set; } = -1;
-
-        internal string Facts()
-        {
-            return "back=" + Back + " style=" + Style + " cruising=" + Cruising
-                + " face=(" + Face.x.ToString("0.##") + "," + Face.z.ToString("0.##") + ")"
-                + " move=(" + Move.x.ToString("0.##") + "," + Move.z.ToString("0.##") + ")"
-                + " last=" + LastReason;
-        }
     }
 }

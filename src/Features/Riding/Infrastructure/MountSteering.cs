@@ -20,7 +20,7 @@ using WelbeTec.Features.Riding.Network;
 namespace WelbeTec.Features.Riding.Infrastructure
 {
     // The steering state of one saddle, kept for each Sadle instance.
-    internal sealed class MountSteerState
+    internal sealed partial class MountSteerState
     {
         internal MountSteerState(Sadle saddle,Character mount)
         {
@@ -35,27 +35,19 @@ namespace WelbeTec.Features.Riding.Infrastructure
         internal Sadle Saddle { get; }
         internal Character Mount { get; }
         internal ZSyncAnimation Anim { get; }
-        internal bool Cruising { get; set; }
-        internal bool AutoRunWas { get; set; }
         /// <summary>
         /// Set and cleared only through RideSteeringRules.BackLatch in Steer, and cleared by Reset;
         /// while set, Steer drops backward input below -0.3.
         /// </summary>
         internal bool BackLatched { get; set; }
-        internal bool Back { get; set; }
         internal Vector3 Face { get; set; }
         internal Vector3 Move { get; set; }
         internal BackwardAnimation Style { get; set; }
-        internal bool WrittenBack { get; set; }
         /// <summary>
         /// WriteZdo compares against WrittenBack and WrittenStyle and writes only on a difference;
         /// -1 marks that no style has been written yet.
         /// </summary>
         internal int WrittenStyle { get; set; } = -1;
-        /// <summary>
-        /// Publish logs a decision only when the command's reason differs from this text.
-        /// </summary>
-        internal string LastReason { get; set; } = string.Empty;
 
         // What this mount's cruise, back step and latch are doing right now. Used for a recording or a dump.
         internal string Facts()
@@ -68,11 +60,8 @@ namespace WelbeTec.Features.Riding.Infrastructure
         }
     }
 
-    internal static class MountSteering
+    internal static partial class MountSteering
     {
-        internal const string ZdoBack="WelbeTec_back";
-        internal const string ZdoStyle="WelbeTec_style";
-
         /// <summary>
         /// Keyed by saddle only: the mount given to For when the saddle is first seen stays with
         /// that state.
@@ -104,24 +93,6 @@ namespace WelbeTec.Features.Riding.Infrastructure
             return BackingAnims.Contains(anim);
         }
 
-        internal static MountSteerState For(Sadle saddle,Character mount)
-        {
-            MountSteerState state;
-            // On a miss, destroyed entries are pruned before the new state is stored.
-            if(!States.TryGetValue(saddle,out state))
-            {
-                Prune();
-                state=new MountSteerState(saddle,mount);
-                States[saddle]=state;
-                var tracked=FlightRecorder.Track(mount,"WelbeTec ridden mount",state.Facts);
-                ModLog.Verbose($"{nameof(MountSteering)}: new state for {Name(mount)} "
-                    +$"(tracked {tracked}, {States.Count} mount(s) known)");
-            }
-            ModLog.Every(nameof(MountSteering)+"."+nameof(For),5d,
-                $"{nameof(MountSteering)}: {States.Count} mount(s) known, {Backing.Count} stepping back");
-            return state;
-        }
-
         internal static MountSteerState Find(Sadle saddle)
         {
             MountSteerState state;
@@ -130,37 +101,6 @@ namespace WelbeTec.Features.Riding.Infrastructure
             if(ModLog.IsDue(nameof(MountSteering)+"."+nameof(Find),5d))
                 ModLog.Verbose($"{nameof(MountSteering)}.{nameof(Find)}: "+(state==null ? "unknown saddle" : state.Facts()));
             return state;
-        }
-
-        // One tick's steering. While the back step is latched, further backward input is ignored.
-        // The rules decide the command, and the result is published for the mount.
-        internal static RideCommand Steer(MountSteerState state,Vector3 moveDir,Vector3 lookDir,bool run,bool autoRun,
-            bool block,bool isOwner)
-        {
-            // The raw forward value is kept before any change, because BackLatch must see what the
-            // rider actually pressed. moveDir is a Vector3 copy, so zeroing its z leaves the
-            // caller's value untouched.
-            var rawForward=moveDir.z;
-            // Example: latched while the rider holds back with z=-1; the rules see z=0, so no new
-            // back step starts, while BackLatch still gets -1. A z of -0.2 passes through
-            // unchanged.
-            if(state.BackLatched && rawForward<-0.3f)
-                moveDir.z=0f;
-            var cruise=CountAutoRun(state,autoRun);
-            // The previous Cruising flag goes into the input, so the rules can keep or toggle it.
-            var input=new RideInput(moveDir.x,moveDir.z,lookDir.x,lookDir.z,run,cruise,block,state.Cruising);
-            var command=RideSteeringRules.Decide(input);
-            state.Cruising=command.Cruising;
-            // The latch reacts to one reason only, found by exact text match, so this string has
-            // to stay identical to the reason RideSteeringRules gives.
-            state.BackLatched=RideSteeringRules.BackLatch(state.BackLatched,command.Reason=="backward input while cruising: stop and end the auto-run",rawForward);
-            // Only the owning client marks a back step; elsewhere the command is still returned
-            // but published with back off.
-            var back=command.Back && isOwner;
-            Publish(state,command,back,moveDir,run,block,isOwner);
-            ModLog.Every(nameof(MountSteering)+"."+nameof(Steer),2d,
-                $"{nameof(MountSteering)}: {Name(state.Mount)} {state.Facts()} speed={command.Speed}");
-            return command;
         }
 
         // Only a new press of the auto-run key counts. The game hands one press to several control ticks.
@@ -224,62 +164,6 @@ namespace WelbeTec.Features.Riding.Infrastructure
             ModLog.Verbose($"{nameof(MountSteering)}.{nameof(Reset)}: "
                 +$"{(state!=null ? Name(state.Mount) : "unknown saddle")}, stepping back now {!cleared}");
             return cleared;
-        }
-
-        private static void SetBack(MountSteerState state,bool back)
-        {
-            // The broadcast goes out only on a change, so a held back step sends one message at
-            // its start and one at its end.
-            if(state.Back!=back)
-            {
-                ModLog.State($"back step of {Name(state.Mount)}",state.Back.ToString(),back.ToString(),
-                    $"style {state.Style}, face=({state.Face.x:0.##},{state.Face.z:0.##})");
-                BackwardWalkSync.Broadcast(state.Mount,back,state.Style);
-            }
-            // Taken before Back is overwritten; true only for a change from on to off.
-            var released=state.Back && !back;
-            state.Back=back;
-            if(released && state.Mount!=null)
-            {
-                // A back step pushes a direction into the mount. If that direction stays set, the creature keeps turning toward where it backed away from.
-                state.Mount.SetMoveDir(Vector3.zero);
-                ModLog.Verbose($"{nameof(MountSteering)}.{nameof(SetBack)}: "
-                    +$"back step of {Name(state.Mount)} ended - move direction cleared so it does not turn round");
-            }
-            // HashSet Add and Remove ignore repeats, so calling this every tick with the same
-            // value leaves the sets as they are.
-            if(back)
-            {
-                Backing.Add(state.Mount);
-                if(state.Anim!=null) BackingAnims.Add(state.Anim);
-            }
-            else
-            {
-                Backing.Remove(state.Mount);
-                if(state.Anim!=null) BackingAnims.Remove(state.Anim);
-            }
-        }
-
-        private static void WriteZdo(MountSteerState state)
-        {
-            var style=(int)state.Style;
-            // Comparing with the last written values means a steady state costs no component
-            // lookup and no ZDO write.
-            var changed=state.WrittenBack!=state.Back || state.WrittenStyle!=style;
-            var view=changed && state.Mount!=null ? state.Mount.GetComponent<ZNetView>() : null;
-            var zdo=view!=null && view.IsValid() ? view.GetZDO() : null;
-            if(zdo!=null)
-            {
-                zdo.Set(ZdoBack,state.Back);
-                zdo.Set(ZdoStyle,style);
-                // The written values move only after a real write, so when the ZDO is missing the
-                // next call tries again.
-                state.WrittenBack=state.Back;
-                state.WrittenStyle=style;
-                ModLog.Verbose($"{nameof(MountSteering)}.{nameof(WriteZdo)}: {Name(state.Mount)} {ZdoBack}={state.Back} {ZdoStyle}={state.Style}");
-            }
-            if(zdo==null && changed)
-                ModLog.Verbose($"{nameof(MountSteering)}.{nameof(WriteZdo)}: {Name(state.Mount)} has no valid ZDO, nothing written");
         }
 
         // Forgets the states of saddles or mounts that were destroyed.

@@ -15,7 +15,7 @@ namespace WelbeTec.Features.Riding.Infrastructure
 {
     // Keeps a ridden mount still when it is stopped or when nobody presses a direction.
     // The mount's outgoing velocity is set to zero.
-    internal static class MountStop
+    internal static partial class MountStop
     {
         private const int StopSpeed=0; // The value m_speed holds when the saddle is stopped.
         /// <summary>
@@ -26,10 +26,6 @@ namespace WelbeTec.Features.Riding.Infrastructure
             AccessTools.FieldRefAccess<Character,Vector3>("m_currentVel");
         private static readonly AccessTools.FieldRef<Sadle,Vector3> ControlDir=
             AccessTools.FieldRefAccess<Sadle,Vector3>("m_controlDir");
-        /// <summary>
-        /// If the field is not found this is null and Hold reads the speed as -1.
-        /// </summary>
-        private static readonly FieldInfo SpeedField=AccessTools.Field(typeof(Sadle),"m_speed");
 
         internal static bool Hold(Sadle saddle,Character mount,MonsterAI ai)
         {

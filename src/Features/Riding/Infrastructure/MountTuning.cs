@@ -18,7 +18,7 @@ namespace WelbeTec.Features.Riding.Infrastructure
 {
     // The mount's own ride-feel values are multiplied by the factor settings while it is ridden.
     // They are written back when nobody rides it. The mount's own values are kept in the record for that.
-    internal static class MountTuning
+    internal static partial class MountTuning
     {
         /// <summary>
         /// Holds the factors last applied and the mount's values from before any tuning.
@@ -157,18 +157,6 @@ namespace WelbeTec.Features.Riding.Infrastructure
             return new RideTuning(
                 mount.m_acceleration,mount.m_turnSpeed,mount.m_runTurnSpeed,mount.m_runSpeed,
                 saddle!=null ? saddle.m_runStaminaDrain : 0f,mount.m_jumpForce);
-        }
-
-        private static void Write(Sadle saddle,Character mount,RideTuning values)
-        {
-            mount.m_acceleration=values.Acceleration;
-            mount.m_turnSpeed=values.TurnSpeed;
-            mount.m_runTurnSpeed=values.RunTurnSpeed;
-            mount.m_runSpeed=values.RunSpeed;
-            mount.m_jumpForce=values.JumpForce;
-            if(saddle!=null) saddle.m_runStaminaDrain=values.RunStaminaDrain;
-            // Read is called again so the log shows the values as actually stored.
-            ModLog.Verbose($"{nameof(MountTuning)}.{nameof(Write)}: {mount.m_name} now {Read(saddle,mount)}");
         }
 
         // Once the record is full, this forgets the mounts that were unloaded.
