@@ -107,6 +107,15 @@ namespace UnityEngine
 
         public void SetActive(bool value) { activeSelf = value; }
 
+        /// <summary>A prefab: kept out of the scene and not awake until instantiated.</summary>
+        internal static GameObject Prefab(string name, Transform parent = null)
+        {
+            var g = new GameObject(name) { _awake = false };
+            Scene.Remove(g);
+            if (parent != null) g.transform.SetParent(parent, false);
+            return g;
+        }
+
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)

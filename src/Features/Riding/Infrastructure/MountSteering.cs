@@ -15,7 +15,6 @@ using UnityEngine;
 using WelbeTec.Configuration;
 using WelbeTec.Core;
 using WelbeTec.Features.Riding.Domain;
-using WelbeTec.Features.Riding.Network;
 
 namespace WelbeTec.Features.Riding.Infrastructure
 {

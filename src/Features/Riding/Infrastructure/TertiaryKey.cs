@@ -12,6 +12,7 @@ using BepInEx.Configuration;
 using KydlCore.Common;
 using UnityEngine;
 using WelbeTec.Configuration;
+using WelbeTec.Features.Riding.Domain;
 using BepKeyboardShortcut = BepInEx.Configuration.KeyboardShortcut;
 using GameZInput = ZInput;
 using KeyCode = UnityEngine.KeyCode;

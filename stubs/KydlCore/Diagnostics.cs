@@ -1,0 +1,34 @@
+// Stand-in for KydlCore's flight recorder: keeps the tracked objects with a label and a facts
+// callback, and dumps their facts on request.
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace KydlCore.Features.Diagnostics.Contracts
+{
+    public static class FlightRecorder
+    {
+        private static readonly List<(UnityEngine.Object Target, string Label, Func<string> Facts)> Tracked =
+            new List<(UnityEngine.Object, string, Func<string>)>();
+
+        /// <summary>Tracks target until it is destroyed; false when it is null or already tracked.</summary>
+        public static bool Track(UnityEngine.Object target, string label, Func<string> facts)
+        {
+            Tracked.RemoveAll(t => t.Target == null);
+            if (target == null || Tracked.Exists(t => ReferenceEquals(t.Target, target))) return false;
+            Tracked.Add((target, label, facts));
+            return true;
+        }
+
+        /// <summary>One line per live tracked object: its label, name and current facts.</summary>
+        public static string Dump()
+        {
+            var text = new StringBuilder();
+            foreach (var t in Tracked)
+            {
+                if (t.Target != null) text.AppendLine(t.Label + " " + t.Target.name + ": " + t.Facts());
+            }
+            return text.ToString();
+        }
+    }
+}
