@@ -159,9 +159,9 @@ namespace UnityEngine
 
         internal void Awaken()
         {
-            foreach (Transform child in transform.Children) child.gameObject.Awaken();
             _awake = true;
             foreach (Component c in _components.ToList()) Behaviour.Send(c, "Awake");
+            foreach (Transform child in transform.Children.ToList()) child.gameObject.Awaken();
         }
 
         internal GameObject Clone(Transform parent)
@@ -240,7 +240,11 @@ namespace UnityEngine
             for (Type t = c.GetType(); t != null && t != typeof(Component); t = t.BaseType)
             {
                 MethodInfo m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m != null) { m.Invoke(c, null); return; }
+                if (m == null) continue;
+                // As in Unity, an exception in one message is logged and the frame goes on.
+                try { m.Invoke(c, null); }
+                catch (TargetInvocationException e) { Debug.LogError(c.GetType().Name + "." + message + ": " + e.InnerException); }
+                return;
             }
         }
     }
