@@ -5,6 +5,8 @@
 //   wait <seconds>           lets game frames pass
 //   press <Key> / release <Key>
 //   set <Section>/<Key>=<value>   changes a setting, as the config manager would
+//   peer <id>                another client on this machine, whose player stands beside ours and
+//                            who prints the mod's routed RPCs it receives
 using System;
 using System.Globalization;
 using System.Linq;
@@ -15,6 +17,8 @@ using KydlCore.Common;
 using KydlCore.Features.Hub.Contracts;
 using UnityEngine;
 using UnityEngine.UIElements;
+using WelbeTec.Features.Riding.Domain;
+using WelbeTec.Features.Riding.Infrastructure;
 
 internal static class Program
 {
@@ -59,9 +63,21 @@ internal static class Program
                 ConfigEntryBase entry = config[new ConfigDefinition(name[0], name[1])];
                 entry.SetSerializedValue(kv[1]);
                 return entry.Definition + " = " + entry.GetSerializedValue();
+            case "peer":
+                return AddPeer(long.Parse(rest, CultureInfo.InvariantCulture));
             default:
                 return TestBridge.Call(step);
         }
+    }
+
+    private static string AddPeer(long id)
+    {
+        ZRoutedRpc peer = Game.AddPeer(id, Player.m_localPlayer.transform.position + new Vector3(3f, 0f, 0f));
+        peer.Register<ZDOID, bool, int>(BackwardWalkSync.Rpc, (sender, mount, back, style) =>
+            Console.WriteLine("peer " + id + " received " + BackwardWalkSync.Rpc + " from " + sender + ": mount " + mount + " back " + back + " style " + (BackwardAnimation)style));
+        peer.Register<ZDOID>(JumpSync.Rpc, (sender, mount) =>
+            Console.WriteLine("peer " + id + " received " + JumpSync.Rpc + " from " + sender + ": mount " + mount));
+        return "peer " + id + " joined";
     }
 
     private static void PrintHubPage(string modId)

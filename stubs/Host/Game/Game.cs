@@ -20,6 +20,19 @@ public class Game : MonoBehaviour
         Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity);
     }
 
+    /// <summary>
+    /// Another client on this machine: its RPC table joins the routed RPCs, and its player's
+    /// character, owned by that client, appears at the given spot.
+    /// </summary>
+    public static ZRoutedRpc AddPeer(long session, Vector3 at)
+    {
+        var rpc = new ZRoutedRpc(session);
+        ZRoutedRpc.Peers.Add(rpc);
+        GameObject peer = ZNetScene.instance.CreateObject(ZNetScene.instance.GetPrefab("Player"), ZDOMan.instance.CreateNewZDO(at, session));
+        peer.GetComponent<Player>().m_playerName = "Peer" + session;
+        return rpc;
+    }
+
     private void OnDestroy()
     {
         if (instance == this) instance = null;
@@ -59,15 +72,20 @@ internal static class Prefabs
         character.m_name = displayName;
         character.m_speed = speed;
         character.m_runSpeed = runSpeed;
+        go.GetComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController
+        {
+            animationClips = new[] { new AnimationClip { name = "idle" }, new AnimationClip { name = "walk" }, new AnimationClip { name = "run" } },
+        };
         if (character is Humanoid humanoid) humanoid.m_defaultItems = items;
         return go;
     }
 
-    /// <summary>A tamable creature with two attacks and a hidden saddle child.</summary>
+    /// <summary>A tamable creature with three attacks and a hidden saddle child.</summary>
     private static GameObject Mount()
     {
         GameObject go = Creature<Humanoid>("Lox", "$enemy_lox", 3f, 7f,
-            Weapon("lox_bite", "$item_lox_bite", "attack_bite"), Weapon("lox_stomp", "$item_lox_stomp", "attack_stomp"));
+            Weapon("lox_bite", "$item_lox_bite", "attack_bite"), Weapon("lox_stomp", "$item_lox_stomp", "attack_stomp"),
+            Weapon("lox_ram", "$item_lox_ram", "attack_ram"));
         go.AddComponent<MonsterAI>();
         go.AddComponent<Tameable>();
         GameObject saddleObject = GameObject.Prefab("saddle", go.transform);

@@ -113,6 +113,8 @@ public class ZNet
 public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0;
+    /// <summary>Set while an object is made for a ZDO that exists already (another client's).</summary>
+    internal static ZDO m_initZDO;
     private ZDO _zdo;
     private Dictionary<string, Delegate> _rpcs;
 
@@ -120,7 +122,8 @@ public class ZNetView : MonoBehaviour
     {
         _rpcs = new Dictionary<string, Delegate>();
         if (ZDOMan.instance == null) return;
-        _zdo = ZDOMan.instance.CreateNewZDO(transform.position);
+        _zdo = m_initZDO ?? ZDOMan.instance.CreateNewZDO(transform.position);
+        m_initZDO = null;
         ZNetScene.instance?.Add(this);
     }
 
@@ -203,4 +206,11 @@ public class ZNetScene
     }
 
     public void Destroy(GameObject go) { UnityEngine.Object.Destroy(go); }
+
+    /// <summary>Makes the local copy of an object that another client created.</summary>
+    internal GameObject CreateObject(GameObject prefab, ZDO zdo)
+    {
+        ZNetView.m_initZDO = zdo;
+        return UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity);
+    }
 }

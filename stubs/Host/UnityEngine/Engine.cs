@@ -31,23 +31,25 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition { get; set; }
 
-        public static void Press(KeyCode key) { if (Held.Add(key)) Down.Add(key); }
-        public static void Release(KeyCode key) { if (Held.Remove(key)) Up.Add(key); }
+        /// <summary>The host presses or releases a key; the next frame sees it go down or up.</summary>
+        public static void Press(KeyCode key) { if (Held.Add(key)) _pressed.Add(key); }
+        public static void Release(KeyCode key) { if (Held.Remove(key)) _released.Add(key); }
 
         internal static void NextFrame()
         {
-            Down.RemoveWhere(k => !_fresh.Contains(k));
-            Up.RemoveWhere(k => !_fresh.Contains(k));
-            _fresh = new HashSet<KeyCode>(Down);
-            _fresh.UnionWith(Up);
+            Down = _pressed;
+            Up = _released;
+            _pressed = new HashSet<KeyCode>();
+            _released = new HashSet<KeyCode>();
         }
 
-        internal static void Reset() { Held.Clear(); Down.Clear(); Up.Clear(); _fresh.Clear(); }
+        internal static void Reset() { Held.Clear(); Down.Clear(); Up.Clear(); _pressed.Clear(); _released.Clear(); }
 
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
-        private static HashSet<KeyCode> _fresh = new HashSet<KeyCode>();
+        private static HashSet<KeyCode> Down = new HashSet<KeyCode>();
+        private static HashSet<KeyCode> Up = new HashSet<KeyCode>();
+        private static HashSet<KeyCode> _pressed = new HashSet<KeyCode>();
+        private static HashSet<KeyCode> _released = new HashSet<KeyCode>();
     }
 
     public static class Physics
