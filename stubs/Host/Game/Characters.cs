@@ -50,7 +50,7 @@ public class Character : MonoBehaviour
             m_lastGroundTouch += dt;
         }
         Vector3 p = transform.position + new Vector3(m_currentVel.x, up, m_currentVel.z) * dt;
-        float ground = ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(p, out float h) ? h : 0f;
+        float ground = GroundBelow(p, transform.position.y);
         if (p.y <= ground && up <= 0f)
         {
             p.y = ground;
@@ -61,6 +61,19 @@ public class Character : MonoBehaviour
         transform.position = p;
         m_body.linearVelocity = new Vector3(m_currentVel.x, up, m_currentVel.z);
         m_zanim?.SetFloat(ZSyncAnimation.ForwardSpeed, Vector3.Dot(m_currentVel, transform.forward) / Mathf.Max(m_speed, 0.01f));
+    }
+
+    /// <summary>The terrain, or the top of a box collider under p that is not above the feet.</summary>
+    private float GroundBelow(Vector3 p, float feet)
+    {
+        float ground = ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(p, out float h) ? h : 0f;
+        foreach (BoxCollider box in FindObjectsOfType<BoxCollider>())
+        {
+            Bounds b = box.bounds;
+            if (box.enabled && !box.isTrigger && b.max.y <= feet + 0.05f && b.max.y > ground
+                && p.x >= b.min.x && p.x <= b.max.x && p.z >= b.min.z && p.z <= b.max.z) ground = b.max.y;
+        }
+        return ground;
     }
 
     /// <summary>Turns toward the move direction, or the look direction while not moving.</summary>

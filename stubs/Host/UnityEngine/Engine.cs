@@ -89,7 +89,7 @@ namespace UnityEngine
         /// <summary>The collider's box in its object's local space; bounds is it placed in the world.</summary>
         public Vector3 size { get; set; } = Vector3.one;
         public Vector3 center { get; set; }
-        public Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.localScale));
+        public Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
     }
 
     public class BoxCollider : Collider { }
@@ -99,7 +99,7 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Vector3 size { get; set; } = Vector3.one;
-        public Bounds bounds => new Bounds(transform.position, Vector3.Scale(size, transform.localScale));
+        public Bounds bounds => new Bounds(transform.position, Vector3.Scale(size, transform.lossyScale));
     }
 
     public class MeshRenderer : Renderer { }
