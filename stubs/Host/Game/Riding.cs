@@ -149,7 +149,7 @@ public class Sadle : MonoBehaviour, IDoodadController
         if (m_controlDir.sqrMagnitude > 0f) m_character.SetLookDir(m_controlDir);
         bool moving = m_speed == Speed.Walk || m_speed == Speed.Run;
         bool run = m_speed == Speed.Run && m_stamina > 0f;
-        m_character.SetMoveDir(moving ? m_character.transform.forward : Vector3.zero);
+        m_character.SetMoveDir(moving ? m_controlDir.normalized : Vector3.zero);
         m_character.SetRun(run);
         if (run) m_stamina = Mathf.Max(0f, m_stamina - m_runStaminaDrain * dt);
         return true;
