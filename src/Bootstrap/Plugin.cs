@@ -1,7 +1,8 @@
 /*
  * The mod's BepInEx entry point. Awake binds the settings and the per-mount sections, loads the
  * mod's asset bundle when one lies beside the assembly, installs and starts the features, applies
- * the Harmony patches and registers the hub page. OnDestroy undoes each of these.
+ * the Harmony patches and registers the hub page. Update polls the Tertiary Attack Key. OnDestroy
+ * undoes each of these.
  */
 using System.IO;
 using BepInEx;
@@ -45,6 +46,12 @@ namespace WelbeTec.Bootstrap
             _harmony.PatchAll(typeof(Plugin).Assembly);
             HubTabs.RegisterModPage(Config);
             ModLog.Info("WelbeTec: loaded, " + ModInstaller.Current.Features.Count + " feature(s)");
+        }
+
+        /// <summary>Reads the Tertiary Attack Key once a frame, before the player's controls.</summary>
+        private void Update()
+        {
+            TertiaryKey.Poll();
         }
 
         private void OnDestroy()

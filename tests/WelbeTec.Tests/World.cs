@@ -55,6 +55,8 @@ namespace WelbeTec.Tests
             foreach (KeyCode key in _held) Input.Release(key);
             _held.Clear();
             foreach (ConfigEntryBase entry in Config.Values) entry.BoxedValue = entry.DefaultValue;
+            foreach (Player peer in UnityEngine.Object.FindObjectsOfType<Player>()) if (peer != Player.m_localPlayer) UnityEngine.Object.Destroy(peer.gameObject);
+            ZRoutedRpc.Peers.Clear();
             Frames.RunSeconds(0.1f);
             Player.m_localPlayer.transform.position = Vector3.zero;
             Log.Clear();
