@@ -18,11 +18,18 @@ namespace WelbeTec.Tests
         public StartTests(World world) { _world = world; }
 
         [Fact]
-        public void PluginStartInstallsAndRunsTheRidingFeatureAndGameStartRegistersTheBackStepRpc()
+        public void PluginStartInstallsAndRunsTheRidingFeatureAndPatchesEveryTarget()
         {
             Assert.True(ModInstaller.Current.Features.IsRunning(RidingFeature.FeatureId));
             Assert.NotNull(RidingFeature.Running);
-            Assert.True(BackwardWalkSync.Register());
+            string[] patched = HarmonyLib.Harmony.GetAllPatchedMethods()
+                .Where(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Id))
+                .Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n).ToArray();
+            Assert.Equal(new[]
+            {
+                "Character.UpdateRotation", "Game.Start", "Player.SetControls", "Sadle.ApplyControlls", "Sadle.Awake",
+                "Sadle.ResetControlls", "Sadle.UpdateRiding", "ZInput.GetJoyLeftStick", "ZSyncAnimation.SetFloat",
+            }, patched);
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace WelbeTec.Testing.TestHooks {
     // the landing are tested on a stone rather than on flat ground. A boulder is a real rock
     // from the game's own prefabs, scaled to a size the test can measure, and it is removed
     // again by the next spawn or by the remove hook.
-    internal static partial class BoulderTestHooks {
+    internal static class BoulderTestHooks {
         private const float MinExtent = 0.1f;      // Smallest size per axis a rock is measured with.
         private const float BaseLift = 0.05f;      // Stands the boulder on the terrain.
         private const float TopTolerance = 0.3f;   // How far the measured top may be off the asked height.

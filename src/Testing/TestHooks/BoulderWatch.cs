@@ -16,7 +16,7 @@ namespace WelbeTec.Testing.TestHooks
     // boulders: how high it got above where it stood, and whether it
     // actually came to rest on a boulder's top. Watches for thirty seconds
     // or until the mount is gone, then logs the facts once.
-    internal sealed partial class BoulderWatch : MonoBehaviour
+    internal sealed class BoulderWatch : MonoBehaviour
     {
         private const float JumpHeight = 0.5f;   // "the mount jumped", not "it walked about"
         private const float TopMargin = 0.35f;   // within this of a top counts as landed on it

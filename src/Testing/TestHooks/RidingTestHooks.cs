@@ -20,7 +20,7 @@ namespace WelbeTec.Testing.TestHooks
     /// get on it, and ask questions about how it moves and how it is animated.
     /// Each check answers "ok" or "bad: why" so a test script can assert on it.
     /// </summary>
-    internal static partial class RidingTestHooks
+    internal static class RidingTestHooks
     {
         /// <summary>Lift above the ground used when spawning, so a mount does not start buried.</summary>
         private const float SpawnLift = 0.1f;
