@@ -129,9 +129,6 @@ public class Humanoid : Character
     private ItemDrop.ItemData m_rightItem;
     private float m_attackUntil;
 
-    /// <summary>The last attack started: the item's name, for the host to read.</summary>
-    public string LastAttack { get; private set; }
-
     protected override void Awake()
     {
         base.Awake();
@@ -159,7 +156,6 @@ public class Humanoid : Character
     {
         if (m_rightItem == null || InAttack()) return false;
         m_attackUntil = Time.time + 1f;
-        LastAttack = m_rightItem.m_shared.m_name;
         float reach = GetRadius() + 2f;
         Character hit = target ?? FindObjectsOfType<Character>()
             .Where(c => c != this && !(c is Player) && Vector3.Dot(c.transform.position - transform.position, transform.forward) > 0f

@@ -1,6 +1,6 @@
-// Stand-in for the game's player, saddle, input, animation sync, terrain and the Game object that
-// starts a world. The player reads the keys each frame and hands them to SetControls; a ridden
-// saddle passes them on to the mount as the game does, in a plain form.
+// Stand-in for the game's player, saddle, input, animation sync and terrain. The player reads the
+// keys each frame and hands them to SetControls; a ridden saddle passes them on to the mount as
+// the game does, in a plain form.
 using UnityEngine;
 
 public interface IDoodadController
