@@ -1,8 +1,7 @@
 // Stand-in for KydlCore's flight recorder: keeps the tracked objects with a label and a facts
-// callback, and dumps their facts on request.
+// callback; nothing is recorded.
 using System;
 using System.Collections.Generic;
-using System.Text;
 
 namespace KydlCore.Features.Diagnostics.Contracts
 {
@@ -18,17 +17,6 @@ namespace KydlCore.Features.Diagnostics.Contracts
             if (target == null || Tracked.Exists(t => ReferenceEquals(t.Target, target))) return false;
             Tracked.Add((target, label, facts));
             return true;
-        }
-
-        /// <summary>One line per live tracked object: its label, name and current facts.</summary>
-        public static string Dump()
-        {
-            var text = new StringBuilder();
-            foreach (var t in Tracked)
-            {
-                if (t.Target != null) text.AppendLine(t.Label + " " + t.Target.name + ": " + t.Facts());
-            }
-            return text.ToString();
         }
     }
 }

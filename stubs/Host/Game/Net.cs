@@ -12,7 +12,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public static readonly ZDOID None = new ZDOID(0, 0);
     public long UserID { get; }
     public uint ID { get; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID o && Equals(o);
     public override int GetHashCode() => (UserID, ID).GetHashCode();
