@@ -224,8 +224,9 @@ namespace WelbeTec.Ui
 
         private static Bounds WorldBounds(GameObject go)
         {
-            Renderer[] renderers = go.GetComponentsInChildren<Renderer>(true);
-            // A renderer-less object gives a zero-size box at its own position.
+            // Active renderers only: an inactive one reports an empty box at the world origin.
+            Renderer[] renderers = go.GetComponentsInChildren<Renderer>();
+            // An object with no active renderer gives a zero-size box at its own position.
             if (renderers.Length == 0) return new Bounds(go.transform.position, Vector3.zero);
             // The box starts from the first renderer, not from a default Bounds, so the world
             // origin is not pulled into it.

@@ -358,8 +358,9 @@ namespace WelbeTec.Ui
 
         static Bounds WorldBounds(GameObject go)
         {
-            var paint = go.GetComponentsInChildren<Renderer>(true);
-            // With no renderers the bounds are an empty box at the object's position, so the
+            // Active renderers only: an inactive one reports an empty box at the world origin.
+            var paint = go.GetComponentsInChildren<Renderer>();
+            // With no active renderers the bounds are an empty box at the object's position, so the
             // extents Show stores come out as zero.
             if (paint.Length == 0) return new Bounds(go.transform.position, Vector3.zero);
             var box = paint[0].bounds;

@@ -114,6 +114,10 @@ namespace WelbeTec.Testing.TestHooks {
         // One scale per axis, from the renderers' size, then the rock is lifted to stand on the
         // ground. Returns the colliders' bounds after the fit.
         private static Bounds FitRock(double size, double height, float ground, out Vector3 rawSize) {
+            // Measured unturned, so the world-aligned renderer box lies along the rock's own axes.
+            Quaternion facing = _rock.transform.rotation;
+            _rock.transform.rotation = Quaternion.identity;
+            Physics.SyncTransforms();
             Bounds visible = Visible(_rock);
             rawSize = visible.size;
             Vector3 scale = _rock.transform.localScale;
@@ -124,6 +128,7 @@ namespace WelbeTec.Testing.TestHooks {
             scale.y *= (float)height / Mathf.Max(MinExtent, visible.size.y);
             scale.z *= (float)size / Mathf.Max(MinExtent, visible.size.z);
             _rock.transform.localScale = scale;
+            _rock.transform.rotation = facing;
             // Pushes the new transform into the physics scene, so the collider bounds read
             // afterwards match the new scale.
             Physics.SyncTransforms();

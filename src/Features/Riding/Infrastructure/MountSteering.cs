@@ -183,7 +183,7 @@ namespace WelbeTec.Features.Riding.Infrastructure
                 // Taken out of the Backing sets before the state goes, so IsBacking forgets these
                 // mounts too.
                 Backing.Remove(States[saddle].Mount);
-                if(States[saddle].Anim!=null)
+                if(States[saddle].Anim is not null)   // a destroyed Anim still has to leave the set
                     BackingAnims.Remove(States[saddle].Anim);
                 States.Remove(saddle);
             }
