@@ -117,7 +117,6 @@ namespace WelbeTec.Testing.TestHooks {
             // Measured unturned, so the world-aligned renderer box lies along the rock's own axes.
             Quaternion facing = _rock.transform.rotation;
             _rock.transform.rotation = Quaternion.identity;
-            Physics.SyncTransforms();
             Bounds visible = Visible(_rock);
             rawSize = visible.size;
             Vector3 scale = _rock.transform.localScale;
