@@ -33,8 +33,8 @@ namespace WelbeTec.Testing {
             int running = 0;
             // The number running only feeds the log and the PASS text; the check fails only when
             // nothing is registered.
-            foreach (var f in installer.Features.All) {
-                if (installer.Features.IsRunning(f.Id)) {
+            foreach (var feature in installer.Features.All) {
+                if (installer.Features.IsRunning(feature.Id)) {
                     running++;
                 }
             }
@@ -48,22 +48,22 @@ namespace WelbeTec.Testing {
         private static string Startup_CoreLoaded() {
             // Looks the required plugin up by its GUID in the chainloader's table of loaded
             // plugins.
-            bool core = Chainloader.PluginInfos.ContainsKey("com.velvemex.KydlCore");
-            ModLog.Verbose("InGameTests: Startup_CoreLoaded " + core);
-            if (!core) {
+            bool coreLoaded = Chainloader.PluginInfos.ContainsKey("com.velvemex.KydlCore");
+            ModLog.Verbose("InGameTests: Startup_CoreLoaded " + coreLoaded);
+            if (!coreLoaded) {
                 return "FAIL: com.velvemex.KydlCore is not loaded (this mod requires it)";
             }
             return "PASS: com.velvemex.KydlCore is loaded";
         }
 
         private static string World_PlayerPresent() {
-            var p = Player.m_localPlayer;
-            ModLog.Verbose("InGameTests: World_PlayerPresent player " + (p != null ? p.GetPlayerName() : "null"));
-            if (p == null) {
+            var player = Player.m_localPlayer;
+            ModLog.Verbose("InGameTests: World_PlayerPresent player " + (player != null ? player.GetPlayerName() : "null"));
+            if (player == null) {
                 return "FAIL: no local player 5 s after the world loaded";
             }
             // "F1" prints each coordinate of the position with one decimal.
-            return "PASS: " + p.GetPlayerName() + " at " + p.transform.position.ToString("F1");
+            return "PASS: " + player.GetPlayerName() + " at " + player.transform.position.ToString("F1");
         }
     }
 }

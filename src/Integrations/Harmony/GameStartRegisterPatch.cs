@@ -17,10 +17,9 @@ namespace WelbeTec.Integrations.Harmony
     {
         private static void Postfix()
         {
-            // declined holds Register's result, and true is reported as registered.
-            bool declined = BackwardWalkSync.Register();
-            string state = declined ? "registered" : "NOT registered (ZRoutedRpc is not ready)";
-            string effect = declined ? "are told when a mount steps back" : "cannot be told about back steps until it is";
+            bool registered = BackwardWalkSync.Register();
+            string state = registered ? "registered" : "NOT registered (ZRoutedRpc is not ready)";
+            string effect = registered ? "are told when a mount steps back" : "cannot be told about back steps until it is";
             ModLog.Verbose($"GameStartRegisterPatch: back-step RPC {state} - other clients {effect}");
         }
     }

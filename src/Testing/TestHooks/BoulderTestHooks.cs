@@ -229,9 +229,9 @@ namespace WelbeTec.Testing.TestHooks {
             // Half the last bound's depth along the row: its extents dotted with the direction's
             // absolute x and z. Example: forward (0, 0, 1) and extents (3, 1, 2) give 2, so with
             // half 3 the new centre is 5 m past the last one, at its base height.
-            float width = Mathf.Abs(Vector3.Dot(last.extents, new Vector3(Mathf.Abs(forward.x), 0f, Mathf.Abs(forward.z))));
-            var at = new Vector3(last.center.x, last.min.y, last.center.z) + forward * (width + half);
-            ModLog.Verbose("BoulderTestHooks.Behind: last boulder half depth " + width.ToString("0.0") + " m -> centre " + at);
+            float halfDepth = Mathf.Abs(Vector3.Dot(last.extents, new Vector3(Mathf.Abs(forward.x), 0f, Mathf.Abs(forward.z))));
+            var at = new Vector3(last.center.x, last.min.y, last.center.z) + forward * (halfDepth + half);
+            ModLog.Verbose("BoulderTestHooks.Behind: last boulder half depth " + halfDepth.ToString("0.0") + " m -> centre " + at);
             return at;
         }
 
@@ -265,7 +265,7 @@ namespace WelbeTec.Testing.TestHooks {
         private static bool Close(float a, float b) {
             // Relative test: the gap may be up to 0.3 of the larger size. Example: 4 and 3 differ
             // by 1, which is at most 1.2, so they match; 4 and 2.5 differ by 1.5, so they do not.
-            return Mathf.Abs(a - b) <= TopTolerance * Mathf.Max(a, b);
+            return Mathf.Abs(a - b) <= CloseFraction * Mathf.Max(a, b);
         }
 
         // The bound of what the eye sees: the enabled, active renderers, particles left out.

@@ -140,7 +140,7 @@ namespace WelbeTec.Testing.TestHooks
             global::Character mount = Mount;
             // The true argument also searches inactive children, so a disabled saddle is still
             // found.
-            Sadle sadle = mount != null ? mount.GetComponentInChildren<Sadle>(true) : null;
+            Sadle saddle = mount != null ? mount.GetComponentInChildren<Sadle>(true) : null;
             if (mount == null)
             {
                 ModLog.Warn("MountActionTestHooks.RideTuning: no test mount");
@@ -154,7 +154,7 @@ namespace WelbeTec.Testing.TestHooks
                             " turn=" + mount.m_turnSpeed.ToString("0.#") + " deg/s " +
                             "runTurn=" + mount.m_runTurnSpeed.ToString("0.#") + " deg/s " +
                             "run=" + mount.m_runSpeed.ToString("0.##") + " m/s drain=" +
-                            (sadle != null ? sadle.m_runStaminaDrain : -1f).ToString("0.##") + "/s " +
+                            (saddle != null ? saddle.m_runStaminaDrain : -1f).ToString("0.##") + "/s " +
                             "jump=" + mount.m_jumpForce.ToString("0.##") + " m/s";
             ModLog.Info("MountActionTestHooks.RideTuning: " + mount.m_name + " " + tuning);
             return tuning;

@@ -42,8 +42,8 @@ namespace WelbeTec.Testing.TestHooks
         {
             // With no ZNetScene, or no prefab of that name, the hook returns before anything is
             // spawned.
-            GameObject ground = (ZNetScene.instance != null) ? ZNetScene.instance.GetPrefab(prefab) : null;
-            if (ground == null)
+            GameObject source = (ZNetScene.instance != null) ? ZNetScene.instance.GetPrefab(prefab) : null;
+            if (source == null)
             {
                 ModLog.Warn("RidingTestHooks.MountSpawn: no prefab '" + prefab + "'");
                 return "no prefab " + prefab;
@@ -58,7 +58,7 @@ namespace WelbeTec.Testing.TestHooks
             }
             // The new object faces world forward, and its reference replaces any earlier
             // TestMount.
-            TestMount = Object.Instantiate(ground, at, Quaternion.LookRotation(Vector3.forward));
+            TestMount = Object.Instantiate(source, at, Quaternion.LookRotation(Vector3.forward));
             Character mount = Mount;
             // A prefab without a Character gives a null mount, so taming is skipped and the reply
             // says tamed false.

@@ -155,7 +155,7 @@ namespace WelbeTec.Features.Riding.Domain
         /// </summary>
         private static bool IsExactWalk(string lowerName)
         {
-            bool exact = lowerName == "walk" || IsCopyOfWalk(lowerName);
+            bool exact = lowerName == WalkName || IsCopyOfWalk(lowerName);
             if (RuleLog.Due("BackwardWalkRules.IsExactWalk", 5d))
             {
                 RuleLog.Verbose("BackwardWalkRules.IsExactWalk(" + lowerName + ") -> " + exact);
@@ -173,7 +173,7 @@ namespace WelbeTec.Features.Riding.Domain
             // rejected while "walk_back" is accepted.
             bool side = lowerName.Contains("left") || lowerName.Contains("right")
                 || lowerName.Contains("turn");
-            bool loose = lowerName.StartsWith("walk", System.StringComparison.Ordinal)
+            bool loose = lowerName.StartsWith(WalkName, System.StringComparison.Ordinal)
                 && !side;
             if (RuleLog.Due("BackwardWalkRules.IsLooseWalk", 5d))
             {

@@ -83,7 +83,7 @@ namespace WelbeTec.Features.Riding.Domain
             float next = time + Math.Max(0f, dt);
             string reason;
             // The elapsed check comes first and overrides landing, holding and playing.
-            if (elapsed > 6.0)
+            if (elapsed > MaxSeconds)
             {
                 next = JumpClipRules.Finished;
                 reason = "too long";

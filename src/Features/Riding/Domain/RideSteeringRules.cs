@@ -127,17 +127,17 @@ namespace WelbeTec.Features.Riding.Domain
         // look direction. A forward-facing input moves and faces that way;
         // a backward input keeps facing the look direction and steps back.
         private static RideCommand WithMove(
-            RideInput input, float fx, float fz, bool cruising)
+            RideInput input, float forwardX, float forwardZ, bool cruising)
         {
-            // Rotates the move input into the world by the unit forward (fx, fz). With forward (0,
+            // Rotates the move input into the world by the unit forward (forwardX, forwardZ). With forward (0,
             // 1), input (1, 0) gives (1, 0) and input (0, 1) gives (0, 1).
-            float sideX = input.MoveZ * fx + input.MoveX * fz;
-            float sideZ = input.MoveZ * fz - input.MoveX * fx;
+            float worldX = input.MoveZ * forwardX + input.MoveX * forwardZ;
+            float worldZ = input.MoveZ * forwardZ - input.MoveX * forwardX;
             // The rotation keeps length, so this equals the move input's length, at least 0.1 on
             // every Decide path here, and the divisions below never divide by zero.
-            float sideLength = (float)Math.Sqrt(sideX * sideX + sideZ * sideZ);
-            sideX /= sideLength;
-            sideZ /= sideLength;
+            float worldLength = (float)Math.Sqrt(worldX * worldX + worldZ * worldZ);
+            worldX /= worldLength;
+            worldZ /= worldLength;
             // A slight backward input such as moveZ -0.2 stays above -0.3, so it is not a step
             // back; the mount moves and turns toward that world direction instead.
             bool stepBack = input.MoveZ < -BackThreshold;
@@ -146,15 +146,15 @@ namespace WelbeTec.Features.Riding.Domain
             // The step-back command keeps the first pair at the look direction and always clears
             // cruising.
             RideCommand command = stepBack
-                ? new RideCommand(fx, fz, sideX, sideZ, speed, true, false, StepBack)
-                : new RideCommand(sideX, sideZ, sideX, sideZ, speed, false, cruising,
+                ? new RideCommand(forwardX, forwardZ, worldX, worldZ, speed, true, false, StepBack)
+                : new RideCommand(worldX, worldZ, worldX, worldZ, speed, false, cruising,
                     MoveCameraRelative);
             if (RuleLog.Due("RideSteeringRules.WithMove", LogEverySeconds))
             {
                 RuleLog.Verbose(
                     "RideSteeringRules.WithMove: world move ("
-                    + sideX.ToString("0.###") + "," + sideZ.ToString("0.###")
-                    + ") from length " + sideLength.ToString("0.###") + ", "
+                    + worldX.ToString("0.###") + "," + worldZ.ToString("0.###")
+                    + ") from length " + worldLength.ToString("0.###") + ", "
                     + "back=" + stepBack + " (moveZ " + input.MoveZ.ToString("0.##")
                     + " vs -" + BackThreshold + ")");
             }
@@ -180,26 +180,26 @@ namespace WelbeTec.Features.Riding.Domain
         // No move input. A cruise keeps going ahead, the run key alone
         // runs ahead, block alone turns in place, otherwise the mount stops.
         private static RideCommand NoMove(
-            RideInput input, float fx, float fz, bool cruising)
+            RideInput input, float forwardX, float forwardZ, bool cruising)
         {
             RideCommand command;
             // Cruising is checked first, so block does nothing while cruising, and the run key
             // only raises the cruise speed.
             if (cruising)
             {
-                command = new RideCommand(fx, fz, fx, fz,
+                command = new RideCommand(forwardX, forwardZ, forwardX, forwardZ,
                     input.Run ? RideSpeed.Run : RideSpeed.Forward, false, true, Cruise);
             }
             else if (input.Run)
             {
-                command = new RideCommand(fx, fz, fx, fz, RideSpeed.Run, false, false,
+                command = new RideCommand(forwardX, forwardZ, forwardX, forwardZ, RideSpeed.Run, false, false,
                     RunAhead);
             }
             else if (input.Block)
             {
                 // Block turns the mount in place toward the look direction
                 // with no world move.
-                command = new RideCommand(fx, fz, 0f, 0f, RideSpeed.Turn, false, false,
+                command = new RideCommand(forwardX, forwardZ, 0f, 0f, RideSpeed.Turn, false, false,
                     TurnInPlace);
             }
             else
